@@ -1,0 +1,7 @@
+namespace Diamond.FileStorage
+{
+    public interface IFileOptionsProvider
+    {
+        FileOption GetFileOption(long ID);
+    }
+}

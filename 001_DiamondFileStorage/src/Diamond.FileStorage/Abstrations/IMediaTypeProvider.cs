@@ -1,0 +1,9 @@
+using System;
+
+namespace Diamond.FileStorage
+{
+    public interface IMediaTypeProvider
+    {
+        String this[String extension] { get; }
+    }
+}

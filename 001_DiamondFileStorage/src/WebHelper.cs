@@ -119,7 +119,7 @@ public static class WebHelper
         var ContentType = file.ContentType;
         if (string.IsNullOrEmpty(ContentType)) ContentType = "application/octet-stream";
         response.ContentType = ContentType;
-        response.StatusCode = file.TransferResumable ? 206 : 200;
+        response.StatusCode = file.TransferResumable && file.IsCustomizeRange ? 206 : 200;
     }
 
     public static void AppendHeader(this HttpResponseBase response, FileOption file)
@@ -134,7 +134,7 @@ public static class WebHelper
         var ContentType = file.ContentType;
         if (string.IsNullOrEmpty(ContentType)) ContentType = "application/octet-stream";
         response.ContentType = ContentType;
-        response.StatusCode = file.TransferResumable ? 206 : 200;
+        response.StatusCode = file.TransferResumable && file.IsCustomizeRange ? 206 : 200;
     }
 
     public static void ReadHttpHeaders(this FileOption file, NameValueCollection httpheaders)

@@ -134,7 +134,7 @@ namespace Diamond.Stress {
             }
 
             var branchBuilder =
-                new PipelineBuilder<TDataContext>();
+                new PipelineBuilder<TDataContext>() { Services = app.Services };
             configuration(branchBuilder);
 
             return app.Use(main => {

@@ -47,6 +47,12 @@ namespace Diamond.Tests
             public void Dispose() { }
         }
 
+        private sealed class Refusing : NameDictionary<int>
+        {
+            public Refusing(bool isSynchronized) : base(isSynchronized) { }
+            protected override string CorrectionKey(string key) { if (key == "bad") throw new FormatException(); return key; }
+        }
+
         private static FileOption Ranged(string range, long size)
         {
             var file = new FileOption(7) { FileName = "7.txt", FileSize = size };
@@ -172,7 +178,7 @@ namespace Diamond.Tests
         [InlineData(true)]
         public void NameDictionaryKeysIgnoreCase(bool isSynchronized)
         {
-            var names = new NameDictionary<int>(isSynchronized);
+            var names = new Refusing(isSynchronized);
             names["Key"] = 1;
             names["KEY"] = 2;
             names[null] = 3;
@@ -181,6 +187,10 @@ namespace Diamond.Tests
             Assert.Equal(3, names[string.Empty]);
             Assert.Equal(2, names.Count);
             Assert.True(names.ContainsKey("kEy"));
+            var items = new[] { new KeyValuePair<string, int>("bad", 4), new KeyValuePair<string, int>("more", 5) };
+            Assert.Throws<FormatException>(() => names.AddRange(items, true));
+            names.AddRange(items, false);
+            Assert.Equal(5, names["MORE"]);
         }
     }
 }

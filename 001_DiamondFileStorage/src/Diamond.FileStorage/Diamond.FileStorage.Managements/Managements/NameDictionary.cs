@@ -179,7 +179,7 @@ namespace Diamond.FileStorage
                     }
                     catch
                     {
-                        if (throwOnError == false)
+                        if (throwOnError)
                         {
                             throw;
                         }

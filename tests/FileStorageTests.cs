@@ -131,6 +131,7 @@ namespace Diamond.Tests
         [InlineData("bytes=2-5", 2, 4, "bytes 2-5/10")]
         [InlineData("bytes=4-", 4, 6, "bytes 4-9/10")]
         [InlineData("bytes=20-30", 0, 10, "bytes 0-9/10")]
+        [InlineData("bytes=-3", 7, 3, "bytes 7-9/10")]
         public void RangeHeaderGivesOffsetLengthAndContentRange(string range, long offset, long length, string contentRange)
         {
             var file = Ranged(range, 10);

@@ -120,6 +120,13 @@ namespace Diamond.Tests
             Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
             Assert.Equal("bytes 100-199/3000", response.Content.Headers.ContentRange.ToString());
             Assert.Equal(Image.Skip(100).Take(100).ToArray(), await response.Content.ReadAsByteArrayAsync());
+
+            request = new HttpRequestMessage(HttpMethod.Get, m_Site.Url + "?id=" + id);
+            request.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(null, 100);
+            response = await m_Site.Client.SendAsync(request);
+
+            Assert.Equal("bytes 2900-2999/3000", response.Content.Headers.ContentRange.ToString());
+            Assert.Equal(Image.Skip(2900).ToArray(), await response.Content.ReadAsByteArrayAsync());
         }
 
         // F4, F6

@@ -167,6 +167,11 @@ public static class WebHelper
                         }
                     }
                 }
+                if (values[1].Length == 0) // suffix: the last v[1] bytes, once the size is known
+                {
+                    if (file.FileSize > 0 && v[1] > 0) { file.TransferOffset = file.FileSize - v[1]; file.TransferLength = v[1]; }
+                    return;
+                }
                 file.TransferOffset = v[0];
                 if (v[1] > v[0]) file.TransferLength = v[1] - v[0] + 1;
             }

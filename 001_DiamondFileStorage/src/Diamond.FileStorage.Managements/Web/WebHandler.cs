@@ -60,6 +60,10 @@ namespace Diamond.FileStorage
             {
                 file.FileSize = fileOption.FileSize;
             }
+            if (!file.IsCustomizeRange)
+            {
+                WebHelper.ReadHttpHeaders(file, context.Request.Headers);
+            }
             WebHelper.AppendHeader(context.Response, file);
             manager.Download(file, WebHelper.CreateWrapperStream(context.Response));
             context.Response.End();

@@ -129,6 +129,17 @@ namespace Diamond.Tests
             Assert.Equal(Image.Skip(2900).ToArray(), await response.Content.ReadAsByteArrayAsync());
         }
 
+        // F1
+        [Fact]
+        public async Task UploadingAgainWithAnotherExtensionReplacesTheFile()
+        {
+            foreach (var (name, content) in new[] { ("notes.txt", Text), ("picture.png", Image), ("notes.txt", Text) })
+            {
+                var id = await Store(4, name, content);
+                Assert.Equal(content, await m_Site.Client.GetByteArrayAsync(m_Site.Url + "?id=" + id));
+            }
+        }
+
         // F4, F6
         [Fact]
         public async Task DeletedAndUnknownFilesAreNotFound()

@@ -93,7 +93,7 @@ public class LocalFileSystemProvider : IFileSystemProvider, IFileOptionsProvider
             {
                 if (!enumerator.MoveNext()) return null;
                 path = enumerator.Current;
-            } while (string.IsNullOrEmpty(path));
+            } while (string.IsNullOrEmpty(path) || path.EndsWith(".~tmp"));
         }
         return path;
     }
@@ -178,7 +178,11 @@ public class LocalFileSystemProvider : IFileSystemProvider, IFileOptionsProvider
             m_Stream.Dispose();
             if (string.IsNullOrEmpty(m_TempPath)) return;
             if (!File.Exists(m_TempPath)) return;
-            Functions.FileDelete(m_Path, false);
+            var stored = System.IO.Path.GetFileNameWithoutExtension(m_Path) + ".*";
+            foreach (var old in Directory.GetFiles(System.IO.Path.GetDirectoryName(m_Path), stored))
+            {
+                if (!old.EndsWith(".~tmp")) Functions.FileDelete(old, false);
+            }
             File.Move(m_TempPath, m_Path);
             try { File.SetAttributes(m_Path, FileAttributes.Normal); }
             catch { }

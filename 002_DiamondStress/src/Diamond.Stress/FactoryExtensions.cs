@@ -116,7 +116,7 @@ namespace Diamond.Stress
             if (!target.IsPublic && !isUniqueNonPublic) return null;
 
             var parameters = target.GetParameters();
-            var args = _Array.Empty<object>();
+            var args = Array.Empty<object>();
             if (parameters != null && parameters.Length != 0)
             {
                 if (serviceProvider == null) return null;

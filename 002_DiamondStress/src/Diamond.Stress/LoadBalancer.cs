@@ -387,7 +387,7 @@ namespace Diamond.Stress
             {
                 var result = this.m_Configs;
                 Thread.MemoryBarrier();
-                if (result == null) result = _Array.Empty<TConfig>();
+                if (result == null) result = Array.Empty<TConfig>();
                 return result;
             }
             set
@@ -396,10 +396,10 @@ namespace Diamond.Stress
                 {
                     if (this.m_IsDisposed) throw new ObjectDisposedException("LoadBalancer");
                     var waitFromValue = value == null ? null : value.ToArray();
-                    if (waitFromValue == null) waitFromValue = _Array.Empty<TConfig>();
+                    if (waitFromValue == null) waitFromValue = Array.Empty<TConfig>();
                     var temp1 = waitFromValue;
                     ConfigData[] temp2;
-                    if (temp1.Length == 0) temp2 = _Array.Empty<ConfigData>();
+                    if (temp1.Length == 0) temp2 = Array.Empty<ConfigData>();
                     else if (temp1.Length <= ushort.MaxValue) temp2 = new ConfigData[temp1.Length];
                     else throw new ArgumentOutOfRangeException("Configs");//無駄に0xFFFFを超える必要はない
 
@@ -466,7 +466,7 @@ namespace Diamond.Stress
                 var temp = m_Statistics;
                 origin = temp;
                 Thread.MemoryBarrier();
-                if (origin == null) return _Array.Empty<IStatisticCounter<TConfig>>();
+                if (origin == null) return Array.Empty<IStatisticCounter<TConfig>>();
                 //統計情報は比較的に細かく更新されるので、値渡しに変更
                 return (IStatisticCounter<TConfig>[])origin.Clone();
             }

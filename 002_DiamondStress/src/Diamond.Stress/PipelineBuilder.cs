@@ -50,7 +50,7 @@ namespace Diamond.Stress {
         }
 
         private static Task End(TDataContext _) {
-            return _Task.CompletedTask;
+            return Task.CompletedTask;
         }
         #endregion
 

@@ -52,7 +52,7 @@ namespace Diamond.Stress
         Task IBroker<TDataContext>.Dispose(TimeSpan timeout)
         {
             this.Dispose();
-            return _Task.CompletedTask;
+            return Task.CompletedTask;
         }
         #endregion
     }

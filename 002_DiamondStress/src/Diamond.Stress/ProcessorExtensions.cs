@@ -28,7 +28,7 @@ namespace Diamond.Stress {
             return new Processor<TDataContext>(
                 (TDataContext data) => {
                     method(data);
-                    return _Task.CompletedTask;
+                    return Task.CompletedTask;
                 },
                 disposeList);
         }
@@ -36,7 +36,7 @@ namespace Diamond.Stress {
         /// <summary>Creates a new instance of the processor.</summary>
         public static IBroker<TDataContext> Empty<TDataContext>() {
             return new Processor<TDataContext>(
-                (TDataContext _) => _Task.CompletedTask, null);
+                (TDataContext _) => Task.CompletedTask, null);
         }
         #endregion
 

@@ -60,7 +60,6 @@ namespace Diamond.Tests
             return file;
         }
 
-        // F1
         [Fact]
         public void UploadTellsTheDatabaseAndRefusesIDZero()
         {
@@ -77,7 +76,6 @@ namespace Diamond.Tests
             Assert.Equal(new[] { "BeginUpload", "BeginUpload", "EndUpload 42" }, db.Calls);
         }
 
-        // F4
         [Fact]
         public void DeleteOnABackgroundThreadRemovesTheFile()
         {
@@ -93,7 +91,6 @@ namespace Diamond.Tests
             Assert.Equal(new[] { "BeginDelete 9", "EndDelete 9" }, db.Calls);
         }
 
-        // F5
         [Theory]
         [InlineData("report.PDF", "application/pdf")]
         [InlineData("data.unknown", "application/octet-stream")]
@@ -126,7 +123,6 @@ namespace Diamond.Tests
             Assert.Null(types[".nothing"]);
         }
 
-        // F3
         [Theory]
         [InlineData("bytes=2-5", 2, 4, "bytes 2-5/10")]
         [InlineData("bytes=4-", 4, 6, "bytes 4-9/10")]
@@ -144,7 +140,6 @@ namespace Diamond.Tests
             Assert.Equal(length.ToString(), headers["Content-Length"]);
         }
 
-        // F2
         [Fact]
         public void HeadersWithoutARangeGiveTheWholeLengthAndFileName()
         {
@@ -173,7 +168,6 @@ namespace Diamond.Tests
             Assert.Throws<ArgumentException>(() => file.Merge(new FileOption(6)));
         }
 
-        // F7
         [Theory]
         [InlineData(false)]
         [InlineData(true)]

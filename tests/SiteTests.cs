@@ -90,7 +90,6 @@ namespace Diamond.Tests
             return id;
         }
 
-        // F1, F2
         [Fact]
         public async Task UploadedFilesComeBackWhole()
         {
@@ -107,7 +106,6 @@ namespace Diamond.Tests
             }
         }
 
-        // F3
         [Fact]
         public async Task RangeRequestGivesJustThoseBytes()
         {
@@ -129,7 +127,6 @@ namespace Diamond.Tests
             Assert.Equal(Image.Skip(2900).ToArray(), await response.Content.ReadAsByteArrayAsync());
         }
 
-        // F1
         [Fact]
         public async Task UploadingAgainWithAnotherExtensionReplacesTheFile()
         {
@@ -140,7 +137,6 @@ namespace Diamond.Tests
             }
         }
 
-        // F4, F6
         [Fact]
         public async Task DeletedAndUnknownFilesAreNotFound()
         {
@@ -152,7 +148,6 @@ namespace Diamond.Tests
             Assert.Equal(HttpStatusCode.NotFound, (await m_Site.Client.GetAsync(m_Site.Url + "?id=" + (id + 100))).StatusCode);
         }
 
-        // F1
         [Fact]
         public async Task UploadWithoutAnIDIsRefused()
         {

@@ -60,7 +60,6 @@ namespace Diamond.Tests {
             return balancer;
         }
 
-        // S1
         [Fact]
         public async Task PipelineRunsClassInlineAndBranchMiddlewares() {
             var processor = Pipeline(app => app
@@ -87,7 +86,6 @@ namespace Diamond.Tests {
             Assert.Equal("from services: hi", await processor.Process<string, string>("hi"));
         }
 
-        // S2
         [Fact]
         public async Task ProcessorGivesResponseAndDisposesWhatItWasHanded() {
             var handed = new Disposable();
@@ -117,7 +115,6 @@ namespace Diamond.Tests {
             Assert.Throws<ArgumentNullException>(() => context[null] = 1);
         }
 
-        // S3
         [Fact]
         public async Task FactoryProcessorDisposesItsTracker() {
             var handed = new Disposable();
@@ -136,7 +133,6 @@ namespace Diamond.Tests {
             Assert.Equal(1, handed.Count);
         }
 
-        // S4
         [Fact]
         public async Task LoadBalancerGivesResponsesAndCountsThem() {
             var balancer = Balancer(config => Echo, null);

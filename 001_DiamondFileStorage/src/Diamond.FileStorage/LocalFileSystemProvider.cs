@@ -56,7 +56,6 @@ public class LocalFileSystemProvider : IFileSystemProvider, IFileOptionsProvider
             var path = GetPhysicalPath(ID, null);
             if (string.IsNullOrEmpty(path)) return null;
             var fileinfo = new FileInfo(path);
-            if (fileinfo == null) return null;
             if (!fileinfo.Exists) return null;
             var fileoptions = new FileOption(ID);
             fileoptions.FileName = ID.ToString() + fileinfo.Extension;

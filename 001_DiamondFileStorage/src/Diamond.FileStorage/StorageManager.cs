@@ -175,7 +175,6 @@ public class StorageManager : IStorageManager, IFileOptionsProvider
         if (file.ID == 0) throw new ArgumentException("file");
         using (var destinfile = m_FileSystem.FileOpen(file, FileAccess.Write))
         {
-            if (file == null) throw new System.Exception();
             Copy(sourcefile, destinfile.Stream, null, file.TransferSpeed > 0 ? file.TransferSpeed : m_UploadSpeed, 0, long.MaxValue);
             destinfile.Commit();
         }

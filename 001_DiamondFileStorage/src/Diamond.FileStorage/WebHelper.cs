@@ -141,10 +141,9 @@ public static class WebHelper
     {
         if (file == null) throw new ArgumentNullException("file");
         if (httpheaders == null) throw new ArgumentNullException("httpheaders");
-        if (httpheaders == null || httpheaders.Count <= 0) return;
+        if (httpheaders.Count <= 0) return;
         var ifrange = Functions.GetSafeString(httpheaders["If-Range"]);
         var range = Functions.GetSafeString(httpheaders["Range"]);
-        Functions.GetSafeString(httpheaders["Unless-Modified-Since"]);
         file.TransferResumableTag = ifrange;
         var rangelen = range != null ? range.Length : 0;
         if (rangelen > 6)

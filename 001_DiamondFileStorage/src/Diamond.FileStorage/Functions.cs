@@ -73,7 +73,7 @@ internal static class Functions
         catch { }
     }
 
-    internal static void ThrowNotFind(long ID)
+    internal static void ThrowNotFound(long ID)
     {
         throw new FileNotFoundException();
     }
@@ -83,7 +83,7 @@ internal static class Functions
         throw new UnauthorizedAccessException();
     }
 
-    internal static void ThrowEqualsID(long ID)
+    internal static void ThrowDifferentID(long ID)
     {
         throw new ArgumentException();
     }

@@ -107,24 +107,24 @@ public class StorageManager : IStorageManager, IFileOptionsProvider
     public virtual FileOption GetFileOption(long ID)
     {
         var db = m_Database;
-        FileOption fo1 = null;
-        FileOption fo2 = null;
+        FileOption dbfile = null;
+        FileOption fsfile = null;
         if (db != null)
         {
-            fo1 = db.GetFileOption(ID);
-            if (fo1 == null || fo1.ID != ID) return null;
+            dbfile = db.GetFileOption(ID);
+            if (dbfile == null || dbfile.ID != ID) return null;
         }
-        fo2 = m_FileSystem.GetFileOption(ID);
-        if (fo2 == null || fo2.ID != ID) return null;
-        if (fo1 == null) return fo2;
-        fo1.Merge(fo2);
-        if (fo2.FileSize >= 0) fo1.FileSize = fo2.FileSize;
-        if (string.IsNullOrEmpty(fo1.ContentType))
+        fsfile = m_FileSystem.GetFileOption(ID);
+        if (fsfile == null || fsfile.ID != ID) return null;
+        if (dbfile == null) return fsfile;
+        dbfile.Merge(fsfile);
+        if (fsfile.FileSize >= 0) dbfile.FileSize = fsfile.FileSize;
+        if (string.IsNullOrEmpty(dbfile.ContentType))
         {
-            fo1.ContentType = m_MediaType[fo1.Extension];
-            if (string.IsNullOrEmpty(fo1.ContentType)) fo1.ContentType = m_MediaType[string.Empty];
+            dbfile.ContentType = m_MediaType[dbfile.Extension];
+            if (string.IsNullOrEmpty(dbfile.ContentType)) dbfile.ContentType = m_MediaType[string.Empty];
         }
-        return fo1;
+        return dbfile;
     }
 
     private void Copy(Stream source, Stream destin, string ProgressReportID, int speed_kbs, long offset, long length)
@@ -192,7 +192,7 @@ public class StorageManager : IStorageManager, IFileOptionsProvider
         }
         using (var sourcefile = m_FileSystem.FileOpen(file, FileAccess.Read))
         {
-            if (sourcefile == null) Functions.ThrowNotFind(file.ID);
+            if (sourcefile == null) Functions.ThrowNotFound(file.ID);
             file.FileSize = sourcefile.Stream.Length;
             if (!destinfile.CanWrite) Functions.ThrowClientDisconnected(file.ID);
             Copy(sourcefile.Stream, destinfile, null, file.TransferSpeed > 0 ? file.TransferSpeed : m_DownloadSpeed, file.TransferOffset, file.TransferLength > 0 ? file.TransferLength : long.MaxValue);

@@ -146,7 +146,7 @@ namespace Diamond.FileStorage
 
             if (this.ID != value.ID)
             {
-                Functions.ThrowEqualsID(ID);
+                Functions.ThrowDifferentID(ID);
             }
 
             if (String.IsNullOrEmpty(this.Password))

@@ -123,12 +123,12 @@ internal static class Functions
                 BytesDataLength > 0 &&
                 DateTimeUtcNowInStart > 0)
             {
-                wait = (((long)BytesDataLength) * (10 * 1000 * 1000)) / (((long)Speed_KB_in_Sec) * 1024) -
+                wait = (BytesDataLength * TimeSpan.TicksPerSecond) / (((long)Speed_KB_in_Sec) * 1024) -
                     (DateTime.UtcNow.Ticks - DateTimeUtcNowInStart);
-                var millis = (int)(wait / 10000);
+                var millis = (int)(wait / TimeSpan.TicksPerMillisecond);
                 if (millis > 0)
                 {
-                    wait -= 10000L * millis;
+                    wait -= TimeSpan.TicksPerMillisecond * millis;
                     Thread.Sleep(millis);
                     return;
                 }

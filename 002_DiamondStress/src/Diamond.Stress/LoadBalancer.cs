@@ -290,21 +290,21 @@ namespace Diamond.Stress
             {//再利用する場合は必須だが、この後設定であるケースの回避
                 return;
             }
-            var tmp = new List<SingletonContainer>(statistics.Length);
-            var temp = new List<SingletonContainer>();
+            var newInstances = new List<SingletonContainer>(statistics.Length);
+            var oldInstances = new List<SingletonContainer>();
             if (singletonInstances != null && 0 < singletonInstances.Length)
             {
-                temp.AddRange(singletonInstances);
+                oldInstances.AddRange(singletonInstances);
             }
             for (int i = 0; i < statistics.Length; i++)
             {
                 var statistic = statistics[i];
-                var olds_index = force_recreate_all ? -1 : temp.FindIndex(_ => Equals(_.Config.Config, statistic.Config));
+                var olds_index = force_recreate_all ? -1 : oldInstances.FindIndex(_ => Equals(_.Config.Config, statistic.Config));
                 if (0 <= olds_index)
                 {
-                    var singleton = temp[olds_index];
-                    temp.RemoveAt(olds_index);
-                    tmp.Add(singleton);
+                    var singleton = oldInstances[olds_index];
+                    oldInstances.RemoveAt(olds_index);
+                    newInstances.Add(singleton);
                 }
                 else
                 {
@@ -317,14 +317,14 @@ namespace Diamond.Stress
                             if (proc != null)
                             {
                                 var singleton = new SingletonContainer(this, statistic, proc);
-                                tmp.Add(singleton);
+                                newInstances.Add(singleton);
                             }
                         }
                     }
                 }
             }
-            this.m_Instances = 0 < tmp.Count ? tmp.ToArray() : null;
-            Functions.TryDispose(temp);
+            this.m_Instances = 0 < newInstances.Count ? newInstances.ToArray() : null;
+            Functions.TryDispose(oldInstances);
         }
 
         public Func<TConfig, IProcessor<TDataContext>> Factory
@@ -395,12 +395,11 @@ namespace Diamond.Stress
                 if (this.m_Configs != value)
                 {
                     if (this.m_IsDisposed) throw new ObjectDisposedException("LoadBalancer");
-                    var waitFromValue = value == null ? null : value.ToArray();
-                    if (waitFromValue == null) waitFromValue = Array.Empty<TConfig>();
-                    var temp1 = waitFromValue;
-                    ConfigData[] temp2;
-                    if (temp1.Length == 0) temp2 = Array.Empty<ConfigData>();
-                    else if (temp1.Length <= ushort.MaxValue) temp2 = new ConfigData[temp1.Length];
+                    var configs = value == null ? null : value.ToArray();
+                    if (configs == null) configs = Array.Empty<TConfig>();
+                    ConfigData[] statistics;
+                    if (configs.Length == 0) statistics = Array.Empty<ConfigData>();
+                    else if (configs.Length <= ushort.MaxValue) statistics = new ConfigData[configs.Length];
                     else throw new ArgumentOutOfRangeException("Configs");//無駄に0xFFFFを超える必要はない
 
                     lock (this.m_SyncRoot)
@@ -409,17 +408,17 @@ namespace Diamond.Stress
                         {
                             if (this.m_IsDisposed) throw new ObjectDisposedException("LoadBalancer");
                             var origin = this.m_Statistics;
-                            for (int i = 0; i < temp2.Length; i++)
+                            for (int i = 0; i < statistics.Length; i++)
                             {
-                                var conf = temp1[i];
-                                var _Config = origin == null ? null : Array.Find(origin, _ => Equals(_.Config, conf));
+                                var conf = configs[i];
+                                var statistic = origin == null ? null : Array.Find(origin, _ => Equals(_.Config, conf));
                                 //すでにあるConfigのChangeddを消さないように継続させる
-                                if (_Config == null) _Config = new ConfigData();
-                                _Config.Config = conf;
-                                temp2[i] = _Config;
+                                if (statistic == null) statistic = new ConfigData();
+                                statistic.Config = conf;
+                                statistics[i] = statistic;
                             }
-                            this.m_Configs = Array.AsReadOnly(temp1);
-                            this.m_Statistics = temp2;
+                            this.m_Configs = Array.AsReadOnly(configs);
+                            this.m_Statistics = statistics;
                             this.OnRefreshSingletonInstances();
                         }
                     }
@@ -462,9 +461,7 @@ namespace Diamond.Stress
         {
             get
             {
-                IStatisticCounter<TConfig>[] origin;
-                var temp = m_Statistics;
-                origin = temp;
+                IStatisticCounter<TConfig>[] origin = m_Statistics;
                 Thread.MemoryBarrier();
                 if (origin == null) return Array.Empty<IStatisticCounter<TConfig>>();
                 //統計情報は比較的に細かく更新されるので、値渡しに変更
@@ -566,8 +563,8 @@ namespace Diamond.Stress
                 catch (Exception ex) when (this.OnException(proc.Statistic, proc.Processor, context, ex)) { }
                 finally
                 {
-                    var real = Interlocked.Decrement(ref this.m_AllProcessCount);
-                    if (this.m_IsDisposed && real <= 0)
+                    var running = Interlocked.Decrement(ref this.m_AllProcessCount);
+                    if (this.m_IsDisposed && running <= 0)
                     {
                         lock (this.m_SyncRoot)
                         {
@@ -711,9 +708,9 @@ namespace Diamond.Stress
                     this.m_EndDispose.TrySetResult(true);
                     return true;
                 }
-                var life = this.m_AllProcessCount;
+                var running = this.m_AllProcessCount;
                 Thread.MemoryBarrier();
-                if (life <= 0)
+                if (running <= 0)
                 {
                     this.m_EndDispose.TrySetResult(true);
                     return true;

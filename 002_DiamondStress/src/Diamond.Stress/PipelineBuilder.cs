@@ -41,9 +41,9 @@ namespace Diamond.Stress {
             var next = Cached.EndDelegate ??
                 (Cached.EndDelegate = new ProcessDelegate<TDataContext>(End));
             for (int i = this.m_Items.Count - 1; i >= 0; i --) {
-                var be = this.m_Items[i].Invoke(next);
-                if (be != null) {
-                    next = be;
+                var current = this.m_Items[i].Invoke(next);
+                if (current != null) {
+                    next = current;
                 }
             }
             return next;

@@ -40,13 +40,13 @@ public class LocalFileSystemProvider : IFileSystemProvider, IFileOptionsProvider
         var name = System.IO.Path.GetFileName(path);
         var files = Directory.GetFiles(dir, name);
         if (files == null) return;
-        Exception tmp = null;
+        Exception lastError = null;
         for (int i = 0; i < files.Length; i++)
         {
             try { Functions.FileDelete(files[i], true); }
-            catch (Exception e) { tmp = e; }
+            catch (Exception e) { lastError = e; }
         }
-        if (tmp != null) throw tmp;
+        if (lastError != null) throw lastError;
     }
 
     public virtual FileOption GetFileOption(long ID)
@@ -57,14 +57,14 @@ public class LocalFileSystemProvider : IFileSystemProvider, IFileOptionsProvider
             if (string.IsNullOrEmpty(path)) return null;
             var fileinfo = new FileInfo(path);
             if (!fileinfo.Exists) return null;
-            var fileoptions = new FileOption(ID);
-            fileoptions.FileName = ID.ToString() + fileinfo.Extension;
-            fileoptions.ReferencePath = fileinfo.FullName;
-            fileoptions.FileSize = fileinfo.Length;
-            fileoptions.CreationTime = fileinfo.CreationTimeUtc;
-            fileoptions.LastWriteTime = fileinfo.LastWriteTimeUtc;
-            fileoptions.LastAccessTime = fileinfo.LastAccessTimeUtc;
-            return fileoptions;
+            var fileoption = new FileOption(ID);
+            fileoption.FileName = ID.ToString() + fileinfo.Extension;
+            fileoption.ReferencePath = fileinfo.FullName;
+            fileoption.FileSize = fileinfo.Length;
+            fileoption.CreationTime = fileinfo.CreationTimeUtc;
+            fileoption.LastWriteTime = fileinfo.LastWriteTimeUtc;
+            fileoption.LastAccessTime = fileinfo.LastAccessTimeUtc;
+            return fileoption;
         }
         catch { }
         return null;
